@@ -253,7 +253,7 @@ namespace Proxy.OnDemandMgr.Helper
             {
                 if (ap.Name == appPoolName)
                 {
-                    return Internal_DoRecycle("RecycleApplicationPoolByPath", ap);
+                    return Internal_DoRecycle("RecycleApplicationPool", ap);
                 }
             }
             
