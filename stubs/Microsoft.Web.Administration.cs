@@ -19,7 +19,7 @@ namespace Microsoft.Web.Administration
         Unknown
     }
 
-    public class ServerManager
+    public class ServerManager: IDisposable
     {
         public ServerManager()
         {
@@ -31,6 +31,11 @@ namespace Microsoft.Web.Administration
         public List<Site> Sites { get; private set; }
 
         public List<ApplicationPool> ApplicationPools { get; private set; }
+
+        // The configuration is read whole by the constructor, so there is nothing to release.
+        public void Dispose()
+        {
+        }
     }
 
     public class Site

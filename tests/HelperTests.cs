@@ -73,6 +73,7 @@ namespace Proxy.OnDemandMgr.Tests
             Assert.Equal(ObjectState.Started, StateOf("InnerPool"));
             Assert.Equal(ObjectState.Stopped, StateOf("OuterPool"));
             Assert.False(helper_.RecycleApplicationPoolByPath("/LM/W3SVC/3/ROOT", @"C:\sites\other"));
+            Assert.False(helper_.RecycleApplicationPoolByPath("/LM/W3SVC/3/ROOT", @"C:\sites\outer2"));
         }
 
         [Fact]

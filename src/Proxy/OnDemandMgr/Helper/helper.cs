@@ -146,12 +146,12 @@ namespace Proxy.OnDemandMgr.Helper
 
 
         /// <summary>
-        /// appDomainAppId is only logged. A null appDomainAppPath throws on StartsWith.
+        /// appDomainAppId is only logged. A null appDomainAppPath throws.
         /// </summary>
         public bool RecycleApplicationPoolByPath(string appDomainAppId, string appDomainAppPath)
         {
             logger_.WriteInfo("RecycleApplicationPoolByPath: appDomainAppId='{0}', appDomainAppPath='{1}'", appDomainAppId, appDomainAppPath);
-            ServerManager iisManager = new ServerManager();
+            using ServerManager iisManager = new ServerManager();
             string poolName = string.Empty;
             foreach (Site site in iisManager.Sites)
             {
@@ -159,11 +159,12 @@ namespace Proxy.OnDemandMgr.Helper
                 {
                     foreach (VirtualDirectory vDir in app.VirtualDirectories)
                     {
-                        // This is a case-insensitive prefix test in the current culture, so any
-                        // path below a virtual directory matches. The break leaves only the
+                        // This is a case-insensitive prefix test in the current culture that ends
+                        // at a '\', so the virtual directory and any path below it match, but a
+                        // sibling folder whose name extends it does not. The break leaves only the
                         // virtual-directory loop, so later sites and applications are still
                         // scanned and the last match wins.
-                        if (appDomainAppPath.StartsWith(vDir.PhysicalPath, StringComparison.CurrentCultureIgnoreCase))
+                        if ((appDomainAppPath.TrimEnd('\\') + "\\").StartsWith(vDir.PhysicalPath.TrimEnd('\\') + "\\", StringComparison.CurrentCultureIgnoreCase))
                         {
                             poolName = app.ApplicationPoolName;
                             break;
@@ -197,7 +198,7 @@ namespace Proxy.OnDemandMgr.Helper
 
         public bool EnsureApplicationPoolStarted(string appPoolName)
         {
-            ServerManager iisManager = new ServerManager();
+            using ServerManager iisManager = new ServerManager();
 
             foreach (ApplicationPool ap in iisManager.ApplicationPools)
             {
@@ -216,7 +217,7 @@ namespace Proxy.OnDemandMgr.Helper
         /// </summary>
         public bool RecycleApplicationPoolStepByStep(string appPoolName)
         {
-            ServerManager iisManager = new ServerManager();
+            using ServerManager iisManager = new ServerManager();
 
             foreach (ApplicationPool ap in iisManager.ApplicationPools)
             {
@@ -247,7 +248,7 @@ namespace Proxy.OnDemandMgr.Helper
 
         public bool RecycleApplicationPool(string appPoolName)
         {
-             ServerManager iisManager = new ServerManager();
+            using ServerManager iisManager = new ServerManager();
  
             foreach (ApplicationPool ap in iisManager.ApplicationPools)
             {
